@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AutoPkgCreate
+{
+    public partial class App : Application
+    {
+    }
+}

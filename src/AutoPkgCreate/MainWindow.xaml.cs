@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using System.Windows;
+using System.Text;
+
+namespace AutoPkgCreate
+{
+
+   public partial class MainWindow : Window
+    {
+        private const int FileNameLen = 32;
+        private const int FileShaLen = 88;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            try
+            {
+                DirectoryInfo workDirInfo = new DirectoryInfo(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory));
+
+                string Target_Path = workDirInfo.FullName;
+
+                XmlDocument xdoc = new XmlDocument();
+                xdoc.Load(workDirInfo + "\\ini.xml");
+
+
+                //まずはxmlファイルよりbinファイル名を取得
+
+
+                foreach (XmlNode node in xdoc.SelectNodes("/root/localPkg/pkg"))
+                {
+
+
+                    //それ以外の必要な変数の初期化
+
+
+                    byte[] pkgData = new byte[8000000];
+
+                    byte[] FileName = Enumerable.Repeat((byte)0x00, FileNameLen).ToArray<byte>();
+
+                    byte[] FileSha = Enumerable.Repeat((byte)0x00, FileShaLen).ToArray<byte>();
+
+                    byte[] HeadSize = new byte[4];
+                    byte[] HeadSha = new byte[4];
+
+                    int posFileName = 0;
+                    int posFileSha = posFileName + FileName.Length;
+                    int posHeadSize = posFileSha + FileSha.Length;
+                    int posHeadSha = posHeadSize + HeadSize.Length;
+
+                    int tsize = FileName.Length + FileSha.Length + HeadSize.Length + HeadSha.Length;
+
+                    int totalfix = tsize;
+
+
+                    //bin,pkgファイルの取得
+
+                    string Targetdir = Target_Path;
+                    DirectoryInfo di = new DirectoryInfo(Targetdir);
+                    int FileSearchCnt = (di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)).Length;
+                    String TargetFile = Targetdir;
+                    for (int i = 0; i < di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly).Length; i++)
+                    {
+                        if (di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)[i].FullName.Contains(node["file"].InnerText))
+                        {
+                            TargetFile = di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)[i].Name;
+                        }
+                    }
+
+                    DirectoryInfo PkgDelDir = new DirectoryInfo(Targetdir);
+
+                    FileInfo[] PkgDelList = PkgDelDir.GetFiles("*.pkg", System.IO.SearchOption.TopDirectoryOnly);
+
+                    for (int PkgDelidx = 0; PkgDelidx < PkgDelList.Length; PkgDelidx++)
+                    {
+                        File.Delete(PkgDelList[PkgDelidx].FullName);
+                    }
+
+
+
+                    //まずはpkg名を取得
+
+                    String number = TargetFile.Substring(TargetFile.IndexOf(node["file"].InnerText) + (node["file"].InnerText).Length).Replace(".bin", "").Replace("_", "");
+
+
+                    String pkgfilename = xdoc["root"]["prefixPkg"].InnerText + "_" + node["des"].InnerText + number + ".pkg";
+
+                    String pkg_filePath = Targetdir + "\\" + pkgfilename;
+
+                    pkgfilename = pkgfilename.Substring(0, pkgfilename.Length >= (FileName.Length - 1) ? (FileName.Length - 1) : pkgfilename.Length);
+
+                    ASCIIEncoding.ASCII.GetBytes(pkgfilename).CopyTo(FileName, 0);
+
+                    //dataにFileName(Shaなし)+FileSha(Shaだがこの時点ではまだ0)+HeadSize(まだ0)+HeadSha(0)結合したものを移す
+                    Array.Copy(FileName, 0, pkgData, posFileName, FileName.Length);
+                    Array.Copy(FileSha, 0, pkgData, posFileSha, FileSha.Length);
+
+
+                    //データ部
+                    //対象のファイルの取得
+                    String datafilename = Targetdir + "\\" + TargetFile;
+                    Byte[] headname;
+                    Byte[] datafile = File.ReadAllBytes(datafilename);
+                    Byte[] filesha = new byte[4];
+                    Byte[] headsize = new byte[4];
+                    Byte[] headsha = new byte[4];
+                    Byte[] totalsizenum = new Byte[4];
+
+                    int headsizenum = 0;
+
+                    int num = 0;
+
+                    int i1 = 0, i2 = 0, pos_pkgsha = 0; ;
+
+                    int pos_size = totalfix + 32;
+                    int pos_sha = pos_size + headsize.Length;
+                    int pos_totalsizesha = pos_sha + headsha.Length;
+                    int pos_totalsize = pos_totalsizesha + totalsizenum.Length;
+
+                    //headnameをASCII形式でpkgDataに入れる
+                    headname = ASCIIEncoding.ASCII.GetBytes(TargetFile);
+                    Array.Copy(headname, 0, pkgData, totalfix, headname.Length < 31 ? headname.Length : 31);
+
+
+                    totalfix = totalfix + 48;
+
+                    Array.Copy(datafile, 0, pkgData, totalfix, (int)datafile.Length);
+
+                    totalfix = totalfix + datafile.Length;
+                    headsizenum += datafile.Length;
+                    int length = 0;
+                    for (i2 = 0; i2 < datafile.Length; i2++)
+                    {
+                        if (i2 % 2 == 0)
+                        {
+                            length = (int)datafile[i2] << 8;
+                        }
+                        else
+                        {
+                            length |= datafile[i2];
+                            num += length;
+                        }
+                    }
+                    if (i2 % 2 != 0)
+                    {
+                        num += length;
+                    }
+
+                    filesha = BitConverter.GetBytes(headsizenum);
+                    headsize = BitConverter.GetBytes(num);
+                    headsha = BitConverter.GetBytes(0);
+                    FileSearchCnt = FileSearchCnt - 1;
+
+                    if (FileSearchCnt == 0)
+                    {
+                        totalsizenum = BitConverter.GetBytes(0);
+                    }
+                    else
+                    {
+                        totalsizenum = BitConverter.GetBytes(1);
+                    }
+                    Array.Copy(filesha, 0, pkgData, pos_size, filesha.Length);
+                    Array.Copy(headsize, 0, pkgData, pos_sha, headsize.Length);
+                    Array.Copy(headsha, 0, pkgData, pos_totalsizesha, headsha.Length);
+                    Array.Copy(totalsizenum, 0, pkgData, pos_totalsize, filesha.Length);
+
+                    int pkghead = 0;
+                    int bindata = 0x80;
+
+
+                    for (i1 = bindata; i1 < totalfix; i1++)
+                    {
+                        if (i1 % 2 == 0)
+                        {
+                            pkghead = (int)pkgData[i1] << 8;
+
+                        }
+                        else
+                        {
+                            pkghead |= (int)pkgData[i1];
+                            pos_pkgsha += pkghead;
+                        }
+                    }
+                    if (i1 % 2 != 0)
+                    {
+                        pos_pkgsha += pkghead;
+                    }
+
+                    byte[] pkg_sha_file = new byte[4];
+                    byte[] file_size_file = new byte[4];
+
+
+                    file_size_file = BitConverter.GetBytes(totalfix - 0x80);
+                    pkg_sha_file = BitConverter.GetBytes(pos_pkgsha);
+
+                    //PKG部にpkgDataの結果を反映
+
+                    Array.Copy(file_size_file, 0, pkgData, posHeadSize, file_size_file.Length);
+                    Array.Copy(pkg_sha_file, 0, pkgData, posHeadSha, pkg_sha_file.Length);
+
+                    // BINFile foreach終了時にPKGを書き出す
+
+                    using (FileStream fs = new FileStream(pkg_filePath, FileMode.Append))
+                    {
+                        fs.Write(pkgData, 0, totalfix);
+                    }
+
+
+                }
+
+            }
+            catch (Exception exc)
+            {
+                MessageBox.Show(exc.ToString());
+            }
+
+            Application.Current.Shutdown();
+        }
+
+
+
+
+    }
+}
