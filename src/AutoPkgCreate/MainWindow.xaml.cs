@@ -31,6 +31,15 @@ namespace AutoPkgCreate
                 //まずはxmlファイルよりbinファイル名を取得
 
 
+                DirectoryInfo PkgDelDir = new DirectoryInfo(Target_Path);
+
+                FileInfo[] PkgDelList = PkgDelDir.GetFiles("*.pkg", System.IO.SearchOption.TopDirectoryOnly);
+
+                for (int PkgDelidx = 0; PkgDelidx < PkgDelList.Length; PkgDelidx++)
+                {
+                    File.Delete(PkgDelList[PkgDelidx].FullName);
+                }
+
                 foreach (XmlNode node in xdoc.SelectNodes("/root/localPkg/pkg"))
                 {
 
@@ -69,15 +78,6 @@ namespace AutoPkgCreate
                         {
                             TargetFile = di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)[i].Name;
                         }
-                    }
-
-                    DirectoryInfo PkgDelDir = new DirectoryInfo(Targetdir);
-
-                    FileInfo[] PkgDelList = PkgDelDir.GetFiles("*.pkg", System.IO.SearchOption.TopDirectoryOnly);
-
-                    for (int PkgDelidx = 0; PkgDelidx < PkgDelList.Length; PkgDelidx++)
-                    {
-                        File.Delete(PkgDelList[PkgDelidx].FullName);
                     }
 
 
