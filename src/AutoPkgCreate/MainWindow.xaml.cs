@@ -40,6 +40,8 @@ namespace AutoPkgCreate
                     File.Delete(PkgDelList[PkgDelidx].FullName);
                 }
 
+                int FileSearchCnt = (PkgDelDir.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)).Length;
+
                 foreach (XmlNode node in xdoc.SelectNodes("/root/localPkg/pkg"))
                 {
 
@@ -70,11 +72,10 @@ namespace AutoPkgCreate
 
                     string Targetdir = Target_Path;
                     DirectoryInfo di = new DirectoryInfo(Targetdir);
-                    int FileSearchCnt = (di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)).Length;
                     String TargetFile = Targetdir;
                     for (int i = 0; i < di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly).Length; i++)
                     {
-                        if (di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)[i].FullName.Contains(node["file"].InnerText))
+                        if (di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)[i].Name.Contains(node["file"].InnerText))
                         {
                             TargetFile = di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)[i].Name;
                         }
@@ -128,6 +129,7 @@ namespace AutoPkgCreate
 
                     totalfix = totalfix + 48;
 
+                    Array.Resize(ref pkgData, totalfix + datafile.Length);
                     Array.Copy(datafile, 0, pkgData, totalfix, (int)datafile.Length);
 
                     totalfix = totalfix + datafile.Length;
