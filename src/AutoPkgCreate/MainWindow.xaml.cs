@@ -106,21 +106,21 @@ namespace AutoPkgCreate
                     String datafilename = Targetdir + "\\" + TargetFile;
                     Byte[] headname;
                     Byte[] datafile = File.ReadAllBytes(datafilename);
-                    Byte[] filesha = new byte[4];
                     Byte[] headsize = new byte[4];
                     Byte[] headsha = new byte[4];
+                    Byte[] totalsizesha = new byte[4];
                     Byte[] totalsizenum = new Byte[4];
 
                     int headsizenum = 0;
 
-                    int num = 0;
+                    int headshanum = 0;
 
-                    int i1 = 0, i2 = 0, pos_pkgsha = 0; ;
+                    int i1 = 0, i2 = 0, pkgshanum = 0; ;
 
                     int pos_size = totalfix + 32;
                     int pos_sha = pos_size + headsize.Length;
                     int pos_totalsizesha = pos_sha + headsha.Length;
-                    int pos_totalsize = pos_totalsizesha + totalsizenum.Length;
+                    int pos_totalsize = pos_totalsizesha + totalsizesha.Length;
 
                     //headnameをASCII形式でpkgDataに入れる
                     headname = ASCIIEncoding.ASCII.GetBytes(TargetFile);
@@ -134,27 +134,27 @@ namespace AutoPkgCreate
 
                     totalfix = totalfix + datafile.Length;
                     headsizenum += datafile.Length;
-                    int length = 0;
+                    int dataword = 0;
                     for (i2 = 0; i2 < datafile.Length; i2++)
                     {
                         if (i2 % 2 == 0)
                         {
-                            length = (int)datafile[i2] << 8;
+                            dataword = (int)datafile[i2] << 8;
                         }
                         else
                         {
-                            length |= datafile[i2];
-                            num += length;
+                            dataword |= datafile[i2];
+                            headshanum += dataword;
                         }
                     }
                     if (i2 % 2 != 0)
                     {
-                        num += length;
+                        headshanum += dataword;
                     }
 
-                    filesha = BitConverter.GetBytes(headsizenum);
-                    headsize = BitConverter.GetBytes(num);
-                    headsha = BitConverter.GetBytes(0);
+                    headsize = BitConverter.GetBytes(headsizenum);
+                    headsha = BitConverter.GetBytes(headshanum);
+                    totalsizesha = BitConverter.GetBytes(0);
                     FileSearchCnt = FileSearchCnt - 1;
 
                     if (FileSearchCnt == 0)
@@ -165,12 +165,12 @@ namespace AutoPkgCreate
                     {
                         totalsizenum = BitConverter.GetBytes(1);
                     }
-                    Array.Copy(filesha, 0, pkgData, pos_size, filesha.Length);
-                    Array.Copy(headsize, 0, pkgData, pos_sha, headsize.Length);
-                    Array.Copy(headsha, 0, pkgData, pos_totalsizesha, headsha.Length);
-                    Array.Copy(totalsizenum, 0, pkgData, pos_totalsize, filesha.Length);
+                    Array.Copy(headsize, 0, pkgData, pos_size, headsize.Length);
+                    Array.Copy(headsha, 0, pkgData, pos_sha, headsha.Length);
+                    Array.Copy(totalsizesha, 0, pkgData, pos_totalsizesha, totalsizesha.Length);
+                    Array.Copy(totalsizenum, 0, pkgData, pos_totalsize, totalsizenum.Length);
 
-                    int pkghead = 0;
+                    int pkgword = 0;
                     int bindata = 0x80;
 
 
@@ -178,18 +178,18 @@ namespace AutoPkgCreate
                     {
                         if (i1 % 2 == 0)
                         {
-                            pkghead = (int)pkgData[i1] << 8;
+                            pkgword = (int)pkgData[i1] << 8;
 
                         }
                         else
                         {
-                            pkghead |= (int)pkgData[i1];
-                            pos_pkgsha += pkghead;
+                            pkgword |= (int)pkgData[i1];
+                            pkgshanum += pkgword;
                         }
                     }
                     if (i1 % 2 != 0)
                     {
-                        pos_pkgsha += pkghead;
+                        pkgshanum += pkgword;
                     }
 
                     byte[] pkg_sha_file = new byte[4];
@@ -197,7 +197,7 @@ namespace AutoPkgCreate
 
 
                     file_size_file = BitConverter.GetBytes(totalfix - 0x80);
-                    pkg_sha_file = BitConverter.GetBytes(pos_pkgsha);
+                    pkg_sha_file = BitConverter.GetBytes(pkgshanum);
 
                     //PKG部にpkgDataの結果を反映
 
