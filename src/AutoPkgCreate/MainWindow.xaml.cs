@@ -63,16 +63,13 @@ namespace AutoPkgCreate
                     int posHeadSize = posFileSha + FileSha.Length;
                     int posHeadSha = posHeadSize + HeadSize.Length;
 
-                    int tsize = FileName.Length + FileSha.Length + HeadSize.Length + HeadSha.Length;
-
-                    int totalfix = tsize;
+                    int totalfix = FileName.Length + FileSha.Length + HeadSize.Length + HeadSha.Length;
 
 
                     //bin,pkgファイルの取得
 
-                    string Targetdir = Target_Path;
-                    DirectoryInfo di = new DirectoryInfo(Targetdir);
-                    String TargetFile = Targetdir;
+                    DirectoryInfo di = new DirectoryInfo(Target_Path);
+                    String TargetFile = Target_Path;
                     for (int i = 0; i < di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly).Length; i++)
                     {
                         if (di.GetFiles("*.bin", System.IO.SearchOption.TopDirectoryOnly)[i].Name.Contains(node["file"].InnerText))
@@ -90,7 +87,7 @@ namespace AutoPkgCreate
 
                     String pkgfilename = xdoc["root"]["prefixPkg"].InnerText + "_" + node["des"].InnerText + number + ".pkg";
 
-                    String pkg_filePath = Targetdir + "\\" + pkgfilename;
+                    String pkg_filePath = Target_Path + "\\" + pkgfilename;
 
                     pkgfilename = pkgfilename.Substring(0, pkgfilename.Length >= (FileName.Length - 1) ? (FileName.Length - 1) : pkgfilename.Length);
 
@@ -103,7 +100,7 @@ namespace AutoPkgCreate
 
                     //データ部
                     //対象のファイルの取得
-                    String datafilename = Targetdir + "\\" + TargetFile;
+                    String datafilename = Target_Path + "\\" + TargetFile;
                     Byte[] headname;
                     Byte[] datafile = File.ReadAllBytes(datafilename);
                     Byte[] headsize = new byte[4];
@@ -115,7 +112,7 @@ namespace AutoPkgCreate
 
                     int headshanum = 0;
 
-                    int i1 = 0, i2 = 0, pkgshanum = 0; ;
+                    int i1 = 0, i2 = 0, pkgshanum = 0;
 
                     int pos_size = totalfix + 32;
                     int pos_sha = pos_size + headsize.Length;
@@ -130,7 +127,7 @@ namespace AutoPkgCreate
                     totalfix = totalfix + 48;
 
                     Array.Resize(ref pkgData, totalfix + datafile.Length);
-                    Array.Copy(datafile, 0, pkgData, totalfix, (int)datafile.Length);
+                    Array.Copy(datafile, 0, pkgData, totalfix, datafile.Length);
 
                     totalfix = totalfix + datafile.Length;
                     headsizenum += datafile.Length;
@@ -139,7 +136,7 @@ namespace AutoPkgCreate
                     {
                         if (i2 % 2 == 0)
                         {
-                            dataword = (int)datafile[i2] << 8;
+                            dataword = datafile[i2] << 8;
                         }
                         else
                         {
@@ -178,12 +175,12 @@ namespace AutoPkgCreate
                     {
                         if (i1 % 2 == 0)
                         {
-                            pkgword = (int)pkgData[i1] << 8;
+                            pkgword = pkgData[i1] << 8;
 
                         }
                         else
                         {
-                            pkgword |= (int)pkgData[i1];
+                            pkgword |= pkgData[i1];
                             pkgshanum += pkgword;
                         }
                     }
