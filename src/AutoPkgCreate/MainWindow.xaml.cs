@@ -193,7 +193,7 @@ namespace AutoPkgCreate
                     byte[] file_size_file = new byte[4];
 
 
-                    file_size_file = BitConverter.GetBytes(totalfix - 0x80);
+                    file_size_file = BitConverter.GetBytes(totalfix - bindata);
                     pkg_sha_file = BitConverter.GetBytes(pkgshanum);
 
                     //PKG部にpkgDataの結果を反映
